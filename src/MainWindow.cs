@@ -151,8 +151,8 @@ sealed class MainWindow : Form
             // A missing Content-Length is null and never equals Bytes, so the download is
             // rejected.
             if (response.Content.Headers.ContentLength != release.Bytes) throw new InvalidDataException();
-            await using (var source = await response.Content.ReadAsStreamAsync())
-            await using (var target = File.Create(file))
+            using (var source = await response.Content.ReadAsStreamAsync())
+            using (var target = File.Create(file))
             {
                 var buffer = new byte[64 * 1024];
                 long total = 0;

@@ -57,9 +57,10 @@ static class Program
 
     static void CreateShortcut()
     {
-        // When WScript.Shell is not registered, no Start menu shortcut is made and the install
-        // still goes ahead.
-        var type = Type.GetTypeFromProgID("WScript.Shell");
+        // When WScript.Shell is not registered, or there is no COM at all (Mono throws
+        // NotImplementedException), no Start menu shortcut is made and the install still goes ahead.
+        Type? type;
+        try { type = Type.GetTypeFromProgID("WScript.Shell"); } catch (NotImplementedException) { return; }
         if (type is null) return;
         dynamic shell = Activator.CreateInstance(type)!;
         string link = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), "SelveTo.lnk");
