@@ -1,5 +1,6 @@
 // Stand-in for what net48 and Mono lack beyond Polyfill: Environment.ProcessPath as the running
 // exe, and RSA with PSS verification and ImportFromPem, done by BouncyCastle.
+using System.Diagnostics;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
@@ -17,9 +18,10 @@ static class NetFramework
     extension(Environment)
     {
         /// <summary>
-        /// The running exe; under Mono the process itself is the runtime, not SelveTo.exe.
+        /// The running exe; under Mono the process itself is the runtime, not SelveTo.exe, which is
+        /// the entry assembly when there is one.
         /// </summary>
-        public static string? ProcessPath => Assembly.GetEntryAssembly()?.Location;
+        public static string? ProcessPath => Assembly.GetEntryAssembly()?.Location ?? Process.GetCurrentProcess().MainModule?.FileName;
     }
 
     /// <summary>
