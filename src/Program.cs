@@ -78,8 +78,14 @@ static class Program
         {
             if (!int.TryParse(parent, out int id)) return;
             // Waits up to 60 seconds for the old process to exit so its exe can be overwritten; an
-            // id that no longer exists counts as already exited.
-            try { if (!Process.GetProcessById(id).WaitForExit(60_000)) return; } catch (ArgumentException) { }
+            // id that no longer exists counts as already exited. The id is looked up every 100 ms,
+            // since Mono's WaitForExit does not wait for a process that is not its child.
+            try
+            {
+                for (int waited = 0; waited < 60_000; waited += 100, Thread.Sleep(100)) Process.GetProcessById(id).Dispose();
+                return;
+            }
+            catch (ArgumentException) { }
             var incoming = Path.Combine(DataDir, "updates", "SelveTo-new.exe");
             var manifest = Path.Combine(DataDir, "updates", "manifest.json");
             // The manifest is verified again here, and the file is checked against it, before

@@ -45,7 +45,7 @@ public class ProgramTests
         Assert.Equal("old", File.ReadAllText(installed));
 
         File.WriteAllBytes(Path.Combine(updates, "SelveTo-new.exe"), download);
-        Mono(dataHome, Exe, $"--apply-update {exited.Id}");
+        Mono(dataHome, Exe, $"--apply-update {Process.Start("sleep", "2")!.Id}");
         Assert.Equal(download, File.ReadAllBytes(installed));
     }
 }
