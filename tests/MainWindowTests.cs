@@ -10,10 +10,14 @@ public class MainWindowTests
     static string Updates => Path.Combine(Program.DataDir, "updates");
 
     [Fact]
-    public void OpensTheWorkspaceAndKeepsOtherAddressesOut() => Show(async (web, status) =>
+    public void OpensTheWorkspaceGoesHomeAndBackAndKeepsOtherAddressesOut() => Show(async (web, status) =>
     {
         await Until(() => web.Source is not null && status.Text != "Connecting securely…");
         Assert.Equal(new Uri(Program.Origin), web.Source);
+        status.Owner.Items[1].PerformClick();
+        await Until(() => web.Source.AbsolutePath == "/app");
+        status.Owner.Items[0].PerformClick();
+        await Until(() => web.Source == new Uri(Program.Origin));
         var core = web.CoreWebView2!;
         // A refused https address goes to the system browser, which Mono cannot open; either way
         // the load ends here.
