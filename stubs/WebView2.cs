@@ -19,7 +19,9 @@ namespace Microsoft.Web.WebView2.WinForms
             ScrollBars = ScrollBars.Both;
         }
 
-        public CoreWebView2? CoreWebView2 { get; private set; }
+#nullable disable
+        public CoreWebView2 CoreWebView2 { get; private set; }
+#nullable restore
         public Uri? Source { get; internal set; }
         public bool CanGoBack => History.Count > 0;
 
@@ -50,11 +52,11 @@ namespace Microsoft.Web.WebView2.Core
 
     public class CoreWebView2Settings
     {
-        public bool AreDevToolsEnabled { get; set; } = true;
-        public bool AreHostObjectsAllowed { get; set; } = true;
-        public bool IsWebMessageEnabled { get; set; } = true;
+        public bool AreDevToolsEnabled { get; set; }
+        public bool AreHostObjectsAllowed { get; set; }
+        public bool IsWebMessageEnabled { get; set; }
         public bool IsPasswordAutosaveEnabled { get; set; }
-        public bool IsGeneralAutofillEnabled { get; set; } = true;
+        public bool IsGeneralAutofillEnabled { get; set; }
     }
 
     public enum CoreWebView2PermissionState { Default, Allow, Deny }

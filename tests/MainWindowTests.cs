@@ -15,7 +15,7 @@ public class MainWindowTests
         await Until(() => web.Source is not null && status.Text != "Connecting securely…");
         Assert.Equal(new Uri(Program.Origin), web.Source);
         status.Owner.Items[1].PerformClick();
-        await Until(() => web.Source.AbsolutePath == "/app");
+        await Until(() => web.Source!.AbsolutePath == "/app");
         status.Owner.Items[0].PerformClick();
         await Until(() => web.Source == new Uri(Program.Origin));
         var core = web.CoreWebView2!;

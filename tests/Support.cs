@@ -25,8 +25,8 @@ static class Support
         return path;
     }
 
-    internal static string Payload(string url, long bytes, string sha256 = "", string version = "1.0.1") =>
-        JsonSerializer.Serialize(new { version, url, sha256 = sha256.PadRight(64, 'a'), bytes });
+    internal static string Payload(string url, long bytes, string sha256 = "") =>
+        JsonSerializer.Serialize(new { version = "1.0.1", url, sha256 = sha256.PadRight(64, 'a'), bytes });
 
     /// <summary>
     /// The manifest envelope for payload, signed as the publisher signs it; signed names other
@@ -112,12 +112,11 @@ static class Support
             try
             {
                 var window = new MainWindow();
-                var toolbar = window.Controls.OfType<ToolStrip>().Single();
                 window.Shown += async (_, _) =>
                 {
                     try
                     {
-                        await test(window.Controls.OfType<WebView2>().Single(), toolbar.Items.OfType<ToolStripLabel>().Last());
+                        await test(window.Controls.OfType<WebView2>().Single(), window.Controls.OfType<ToolStrip>().Single().Items.OfType<ToolStripLabel>().Last());
                         done.SetResult(true);
                     }
                     catch (Exception e) { done.SetException(e); }
