@@ -13,7 +13,7 @@ public class UpdateVerifierTests
     public void RejectsSignedMetadataOutOfRange(string url, long bytes)
     {
         UpdateVerifier.Verify(Envelope(Payload("https://workspace.example/downloads/SelveTo.exe", 50_000)));
-        Assert.ThrowsAny<Exception>(() => UpdateVerifier.Verify(Envelope(Payload(url, bytes))));
+        Assert.Throws<System.Security.Cryptography.CryptographicException>(() => UpdateVerifier.Verify(Envelope(Payload(url, bytes))));
     }
 
     [Fact]
