@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Security.Cryptography;
 
 namespace SelveTo;
 
@@ -91,11 +92,14 @@ static class Program
             // The manifest is verified again here, and the file is checked against it, before
             // anything replaces InstalledExe.
             var release = UpdateVerifier.Verify(File.ReadAllBytes(manifest));
-            if (!UpdateVerifier.CheckFile(incoming, release)) return;
+            if (!UpdateVerifier.CheckFile(incoming, release)) throw new CryptographicException();
             Directory.CreateDirectory(InstallDir);
             File.Copy(incoming, InstalledExe, true);
-            Process.Start(new ProcessStartInfo(InstalledExe) { UseShellExecute = true });
         }
-        catch { }
+        catch
+        {
+            MessageBox.Show("SelveTo could not install its update. Your current version will open.", "SelveTo");
+        }
+        Process.Start(new ProcessStartInfo(InstalledExe) { UseShellExecute = true });
     }
 }

@@ -33,7 +33,7 @@ public class ProgramTests
         var dataHome = Temp();
         var updates = Directory.CreateDirectory(Path.Combine(dataHome, "SelveTo", "updates")).FullName;
         var installed = Path.Combine(Directory.CreateDirectory(Path.Combine(dataHome, "Programs", "SelveTo")).FullName, "SelveTo.exe");
-        File.WriteAllText(installed, "old");
+        File.Copy(Exe, installed);
         var download = File.ReadAllBytes(Exe);
         var sha256 = BitConverter.ToString(SHA256.Create().ComputeHash(download)).Replace("-", "").ToLowerInvariant();
         File.WriteAllBytes(Path.Combine(updates, "manifest.json"), Envelope(Payload("https://workspace.example/downloads/SelveTo-1.0.1.exe", download.Length, sha256)));
@@ -41,9 +41,12 @@ public class ProgramTests
         exited.WaitForExit();
 
         File.WriteAllBytes(Path.Combine(updates, "SelveTo-new.exe"), [.. download.Reverse()]);
-        Mono(dataHome, Exe, $"--apply-update {exited.Id}");
-        Assert.Equal("old", File.ReadAllText(installed));
+        // A refused download keeps the installed exe, says so, and once answered opens it again.
+        using (Process.Start("timeout", "60 xdotool search --sync --name ^SelveTo$ key Return"))
+            Mono(dataHome, Exe, $"--apply-update {exited.Id}", () => Directory.Exists(Path.Combine(dataHome, "SelveTo", "Browser")));
+        Assert.Equal(download, File.ReadAllBytes(installed));
 
+        File.WriteAllText(installed, "old");
         File.WriteAllBytes(Path.Combine(updates, "SelveTo-new.exe"), download);
         Mono(dataHome, Exe, $"--apply-update {Process.Start("sleep", "2")!.Id}");
         Assert.Equal(download, File.ReadAllBytes(installed));

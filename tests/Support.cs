@@ -47,15 +47,15 @@ static class Support
     }
 
     /// <summary>
-    /// Runs SelveTo.exe with mono and the data folder under dataHome, then ends whatever it started
-    /// from there.
+    /// Runs SelveTo.exe with mono and the data folder under dataHome, then, once it has exited and
+    /// until holds, ends whatever it started from there.
     /// </summary>
-    internal static int Mono(string dataHome, string exe, string arguments = "")
+    internal static int Mono(string dataHome, string exe, string arguments = "", Func<bool>? until = null)
     {
         var start = new ProcessStartInfo("mono", $"{exe} {arguments}") { UseShellExecute = false };
         start.EnvironmentVariables["XDG_DATA_HOME"] = dataHome;
         using var process = Process.Start(start)!;
-        bool exited = process.WaitForExit(60_000);
+        bool exited = process.WaitForExit(60_000) && (until is null || SpinWait.SpinUntil(until, 60_000));
         Process.Start("pkill", $"-f {dataHome}")!.WaitForExit();
         Assert.True(exited);
         return process.ExitCode;
